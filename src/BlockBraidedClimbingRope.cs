@@ -92,7 +92,7 @@ public class BlockBraidedClimbingRope : Block
         }
     }
 
-    private static bool IsBraidedRopeBlock(Block block)
+    internal static bool IsBraidedRopeBlock(Block block)
     {
         if (block?.Code == null) return false;
         return block.Code.Domain == "briveno" &&

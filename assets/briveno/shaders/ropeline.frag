@@ -1,0 +1,7 @@
+#version 330 core
+out vec4 outColor;
+
+void main()
+{
+    outColor = vec4(0.55, 0.42, 0.26, 1.0);
+}

@@ -1,0 +1,34 @@
+// A stand-in of the game's event API: tick listeners and callbacks, run from the host's tick.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Vintagestory.API.Common;
+
+public delegate bool ActionBoolReturn();
+
+public class IEventAPI
+{
+    private readonly Dictionary<long, (Action<float> Action, int Interval, long Due, bool Once)> timers = new();
+    private long lastId, now;
+    public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
+    {
+        timers[++lastId] = (onGameTick, millisecondInterval, now + millisecondInterval + initialDelayOffsetMs, false);
+        return lastId;
+    }
+    public void UnregisterGameTickListener(long listenerId) => timers.Remove(listenerId);
+    public long RegisterCallback(Action<float> OnTimePassed, int millisecondDelay)
+    {
+        timers[++lastId] = (OnTimePassed, millisecondDelay, now + millisecondDelay, true);
+        return lastId;
+    }
+    internal void Advance(int milliseconds)
+    {
+        now += milliseconds;
+        foreach ((long id, var timer) in timers.Where(t => t.Value.Due <= now).ToList())
+        {
+            if (timer.Once) timers.Remove(id); else timers[id] = timer with { Due = now + timer.Interval };
+            timer.Action(timer.Interval / 1000f);
+        }
+    }
+}
