@@ -7,13 +7,9 @@ using Vintagestory.GameContent;
 
 namespace Briveno;
 
-/// <summary>
-/// The thrown hook. On the server it deploys once it is within one block of the target block's
-/// centre, and dies having taken nothing once it is farther than the throw range from its start.
-/// </summary>
+/// <summary>The thrown hook: on the server it deploys at its target, or dies past the throw range.</summary>
 public class EntityGrappleHookProjectile : EntityProjectile
 {
-    /// <summary>How many cells below the front cell the rope's top may start.</summary>
     private const int MaxRopeTopSteps = 4;
 
     public long FiredById { get; set; }
@@ -42,37 +38,29 @@ public class EntityGrappleHookProjectile : EntityProjectile
 
     private void Deploy()
     {
-        // The thrower, its hook and the ledge must all still be there when the hook lands.
         if (World.GetEntityById(FiredById) is not EntityPlayer thrower) return;
         IPlayerInventoryManager inventories = thrower.Player.InventoryManager;
-        IInventory hookInventory = inventories.GetOwnInventory(InvClassName);
-        if (hookInventory == null || SlotIndex < 0 || SlotIndex >= hookInventory.Count) return;
-        ItemSlot hookSlot = hookInventory[SlotIndex];
-        if (hookSlot.Itemstack?.Collectible is not ItemGrappleHook hook) return;
+        ItemSlot hookSlot = inventories.GetOwnInventory(InvClassName)?[SlotIndex];
+        if (hookSlot?.Itemstack?.Collectible is not ItemGrappleHook hook) return;
         IBlockAccessor blockAccessor = World.BlockAccessor;
         if (!ItemGrappleHook.CanHoldAnchor(blockAccessor, TargetPos)) return;
 
         BlockPos anchorPos = TargetPos.UpCopy(1);
-        double dx = thrower.Pos.X - (anchorPos.X + 0.5);
-        double dz = thrower.Pos.Z - (anchorPos.Z + 0.5);
+        double dx = thrower.Pos.X - (anchorPos.X + 0.5), dz = thrower.Pos.Z - (anchorPos.Z + 0.5);
         BlockFacing facing = Math.Abs(dx) >= Math.Abs(dz)
             ? (dx > 0 ? BlockFacing.EAST : BlockFacing.WEST)
             : (dz > 0 ? BlockFacing.SOUTH : BlockFacing.NORTH);
 
-        // The rope's top is the first free cell from the front cell down; BlockGrappleAnchor's
-        // RemoveRopeColumn finds the same cell from the flags set below.
+        // The rope's top is the first free cell from the front cell down; RemoveRopeColumn finds it from the flags set below.
         BlockPos ropeTop = anchorPos.AddCopy(facing);
         int steps = 0;
-        while (steps <= MaxRopeTopSteps && !ItemGrappleHook.IsFree(blockAccessor, ropeTop))
+        for (; steps <= MaxRopeTopSteps && !ItemGrappleHook.IsFree(blockAccessor, ropeTop); steps++)
         {
             ropeTop = ropeTop.DownCopy(1);
-            steps++;
         }
 
-        List<ItemSlot> ropeSlots = inventories.Inventories.Values
-            .SelectMany(inventory => inventory)
-            .Where(slot => BlockBraidedClimbingRope.IsBraidedRopeBlock(slot.Itemstack?.Block))
-            .ToList();
+        List<ItemSlot> ropeSlots = inventories.Inventories.Values.SelectMany(inventory => inventory)
+            .Where(slot => BlockBraidedClimbingRope.IsBraidedRopeBlock(slot.Itemstack?.Block)).ToList();
         int ropeCarried = ropeSlots.Sum(slot => slot.Itemstack.StackSize);
         Block ropeBlock = World.GetBlock(new AssetLocation("briveno",
             facing == BlockFacing.NORTH ? "braidedclimbingrope-north" : "braidedclimbingrope-south"));
@@ -93,8 +81,7 @@ public class EntityGrappleHookProjectile : EntityProjectile
             slot.MarkDirty();
         }
 
-        int hookDurability = hook.GetRemainingDurability(hookSlot.Itemstack);
-        int maxDurability = hook.GetMaxDurability(hookSlot.Itemstack);
+        int hookDurability = hook.GetRemainingDurability(hookSlot.Itemstack), maxDurability = hook.GetMaxDurability(hookSlot.Itemstack);
         hookSlot.TakeOut(1);
         hookSlot.MarkDirty();
 

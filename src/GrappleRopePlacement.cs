@@ -1,9 +1,6 @@
 namespace Briveno;
 
-/// <summary>
-/// True only while the grapple lays its rope, so BlockBraidedClimbingRope marks those cells as
-/// grapple rope and leaves rope placed by other means unmarked.
-/// </summary>
+/// <summary>True only while the grapple lays its rope, so that only those cells are marked as grapple rope.</summary>
 public static class GrappleRopePlacement
 {
     public static bool Active { get; set; }

@@ -4,16 +4,12 @@ using Vintagestory.API.MathTools;
 
 namespace Briveno;
 
-/// <summary>
-/// While the hook flies, draws its rope as a line from the thrower's eyes to the hook.
-/// </summary>
+/// <summary>While the hook flies, draws its rope as a line from the thrower's eyes to the hook.</summary>
 public class GrappleRopeRenderer : EntityRenderer
 {
     private MeshRef _meshRef;
 
-    public GrappleRopeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api)
-    {
-    }
+    public GrappleRopeRenderer(Entity entity, ICoreClientAPI api) : base(entity, api) { }
 
     public override void DoRender3DOpaque(float dt, bool isShadowPass)
     {
@@ -21,7 +17,6 @@ public class GrappleRopeRenderer : EntityRenderer
         if (program == null || entity is not EntityGrappleHookProjectile hook) return;
         if (capi.World.GetEntityById(hook.FiredById) is not Entity thrower) return;
 
-        // Relative to the camera, as the origin of CameraMatrixOriginf is the camera.
         Vec3d camera = capi.World.Player.Entity.CameraPos;
         Vec3d from = thrower.Pos.XYZ.Add(thrower.LocalEyePos) - camera;
         Vec3d to = hook.Pos.XYZ - camera;

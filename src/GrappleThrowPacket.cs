@@ -2,9 +2,7 @@ using ProtoBuf;
 
 namespace Briveno;
 
-/// <summary>
-/// Sent by the client when the player throws the hook: which slot holds it and which block to anchor on.
-/// </summary>
+/// <summary>Sent by the client to throw the hook: the slot that holds it and the block to anchor on.</summary>
 [ProtoContract]
 public class GrappleThrowPacket
 {

@@ -4,10 +4,7 @@ using Vintagestory.API.MathTools;
 
 namespace Briveno;
 
-/// <summary>
-/// The grappling hook. A right click at a block that can hold an anchor asks the server to throw it;
-/// any other click keeps the default action.
-/// </summary>
+/// <summary>The grappling hook: a right click at a block that can hold an anchor asks the server to throw it.</summary>
 public class ItemGrappleHook : Item
 {
     public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
@@ -25,10 +22,7 @@ public class ItemGrappleHook : Item
         handling = EnumHandHandling.PreventDefaultAction;
     }
 
-    /// <summary>
-    /// The block would support an anchor (the rule in BlockGrappleAnchor.OnNeighbourBlockChange)
-    /// and the cell above it, where the anchor goes, is free.
-    /// </summary>
+    /// <summary>The block would hold the anchor up (see BlockGrappleAnchor) and the cell above it is free.</summary>
     public static bool CanHoldAnchor(IBlockAccessor blockAccessor, BlockPos pos)
     {
         Block block = blockAccessor.GetBlock(pos);

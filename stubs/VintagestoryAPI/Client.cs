@@ -1,23 +1,14 @@
-// A stand-in of the game's client API: no GPU; the render API keeps the uploaded meshes and records
-// what each RenderMesh drew, with the program in use and its uniforms.
-using System;
-using System.Collections.Generic;
-using System.IO;
+// A stand-in of the game's client API: no GPU; the render API records what each RenderMesh drew.
 using ProtoBuf;
-using Vintagestory.API.Common;
-using Vintagestory.Common;
 
 namespace Vintagestory.API.Client;
 
 public enum EnumShaderType { FragmentShader, VertexShader }
-public enum EnumDrawMode { Triangles, Lines, LineStrip }
+public enum EnumDrawMode { Lines = 1 }
 
 public interface IClientPlayer : IPlayer { }
 
-public class IClientWorldAccessor(ICoreAPI api, GameHost host) : IWorldAccessor(api, host)
-{
-    public IClientPlayer Player { get; internal set; }
-}
+public class IClientWorldAccessor(ICoreAPI api, GameHost host) : IWorldAccessor(api, host) { public IClientPlayer Player { get; internal set; } }
 
 public class IClientEventAPI : IEventAPI { public ActionBoolReturn ReloadShader; }
 
@@ -70,18 +61,18 @@ public class MeshData(int capacityVertices, int capacityIndices, bool withNormal
     public void AddIndex(int index) => Indices.Add(index);
 }
 
-public class MeshRef { internal MeshData data; }
+public record MeshRef(MeshData Data);
 
 public class IRenderAPI
 {
     public List<MeshRef> Meshes { get; } = new();
     public List<(float[] Xyz, IShaderProgram Program, Dictionary<string, object> Uniforms)> Drawn { get; } = new();
     public IShaderProgram CurrentActiveShader { get; internal set; }
-    public float[] CurrentProjectionMatrix { get; } = [1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1];
-    public float[] CameraMatrixOriginf { get; } = [1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1];
-    public MeshRef UploadMesh(MeshData data) { MeshRef mesh = new() { data = data }; Meshes.Add(mesh); return mesh; }
+    public float[] CurrentProjectionMatrix { get; } = new float[16];
+    public float[] CameraMatrixOriginf { get; } = new float[16];
+    public MeshRef UploadMesh(MeshData data) { Meshes.Add(new(data)); return Meshes[^1]; }
     public void DeleteMesh(MeshRef vao) => Meshes.Remove(vao);
-    public void RenderMesh(MeshRef meshRef) => Drawn.Add((meshRef.data.xyz.ToArray(), CurrentActiveShader, new(CurrentActiveShader.Uniforms)));
+    public void RenderMesh(MeshRef meshRef) => Drawn.Add((meshRef.Data.xyz.ToArray(), CurrentActiveShader, new(CurrentActiveShader.Uniforms)));
 }
 
 public class ICoreClientAPI : ICoreAPI

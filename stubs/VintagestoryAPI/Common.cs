@@ -1,27 +1,15 @@
 // A stand-in of the game's API (Vintagestory.API.Common); what both sides share lives in GameHost.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using Vintagestory.API.Client;
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
-using Vintagestory.Common;
 
 namespace Vintagestory.API.Common;
 
-[Flags] public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
-public enum EnumGameMode { Guest, Survival, Creative, Spectator }
-public enum EnumBlockAccessFlags { None, BuildOrBreak = 1, Use = 2, Traverse = 4 }
-public enum EnumHandHandling { NotHandled, Handled, PreventDefaultAnimation, PreventDefaultAction, PreventDefault }
+[Flags] public enum EnumAppSide { Server = 1, Client = 2 }
+public enum EnumGameMode { Survival, Creative }
+public enum EnumBlockAccessFlags { BuildOrBreak = 1 }
+public enum EnumHandHandling { NotHandled, PreventDefaultAction = 3 }
 
-public static class EnumAppSideExtensions
-{
-    public static bool IsServer(this EnumAppSide side) => side == EnumAppSide.Server;
-}
+public static class EnumAppSideExtensions { public static bool IsServer(this EnumAppSide side) => side == EnumAppSide.Server; }
 
 public abstract class ModSystem
 {
@@ -33,16 +21,13 @@ public abstract class ModSystem
 
 public class ILogger
 {
-    public void Notification(string message) => Console.WriteLine($"[Notification] {message}");
-    public void Warning(string message) => Console.WriteLine($"[Warning] {message}");
+    public void Notification(string message) => Console.WriteLine(message);
+    public void Warning(string message) => Console.WriteLine(message);
 }
 
-public class AssetLocation
+public record AssetLocation(string Domain, string Path)
 {
-    public AssetLocation(string domain, string path) { Domain = domain; Path = path; }
-    public AssetLocation(string domainAndPath) : this(domainAndPath.Contains(':') ? domainAndPath.Split(':')[0] : "game", domainAndPath.Split(':')[^1]) { }
-    public string Domain { get; }
-    public string Path { get; }
+    public AssetLocation(string domainAndPath) : this(domainAndPath.Split(':')[0], domainAndPath.Split(':')[1]) { }
     public override string ToString() => Domain + ":" + Path;
 }
 
@@ -50,19 +35,14 @@ public class IAsset(string text) { public string ToText() => text; }
 public class IAssetManager
 {
     internal string folder;
-    public IAsset Get(AssetLocation Location) => new(File.ReadAllText(System.IO.Path.Combine(folder, "assets", Location.Domain, Location.Path)));
+    public IAsset Get(AssetLocation Location) => new(File.ReadAllText(System.IO.Path.Combine(folder, Location.Domain, Location.Path)));
 }
 
 public class IClassRegistryAPI
 {
     internal readonly Dictionary<string, Type> Types = new();
     internal T Create<T>(string className, params object[] args) => (T)Activator.CreateInstance(Types[className], args);
-    public Entity CreateEntity(EntityProperties entityType)
-    {
-        Entity entity = Create<Entity>(entityType.Class);
-        entity.Properties = entityType;
-        return entity;
-    }
+    public Entity CreateEntity(EntityProperties entityType) { Entity entity = Create<Entity>(entityType.Class); entity.Properties = entityType; return entity; }
 }
 
 public class ICoreAPI
@@ -84,7 +64,7 @@ public abstract class CollectibleObject
     public AssetLocation Code;
     public int Durability;
     protected internal ICoreAPI api;
-        public string LastCodePart(int posFromRight = 0) => Code.Path.Split('-')[^(1 + posFromRight)];
+    public string LastCodePart(int posFromRight = 0) => Code.Path.Split('-')[^(1 + posFromRight)];
     public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
     public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
     public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
@@ -99,10 +79,7 @@ public class Block : CollectibleObject
     public string EntityClass;
     internal bool DropsItself = true;
     public virtual bool IsClimbable(BlockPos pos) => Climbable;
-    public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ItemStack byItemStack = null)
-    {
-        if (EntityClass != null) world.BlockAccessor.SpawnBlockEntity(EntityClass, blockPos);
-    }
+    public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ItemStack byItemStack = null) { if (EntityClass != null) world.BlockAccessor.SpawnBlockEntity(EntityClass, blockPos); }
     public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos) => world.BlockAccessor.RemoveBlockEntity(pos);
     public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f)
     {
@@ -152,11 +129,7 @@ public class IInventory : List<ItemSlot>
 
 public class InventoryBase : IInventory
 {
-    public InventoryBase(string className, int quantitySlots)
-    {
-        ClassName = className;
-        for (int i = 0; i < quantitySlots; i++) Add(new ItemSlot(this));
-    }
+    public InventoryBase(string className, int quantitySlots) { ClassName = className; for (int i = 0; i < quantitySlots; i++) Add(new ItemSlot(this)); }
     public virtual int GetSlotId(ItemSlot slot) => IndexOf(slot);
 }
 
@@ -167,34 +140,19 @@ public abstract class BlockEntity
     public Block Block { get; set; }
     public virtual void ToTreeAttributes(ITreeAttribute tree) { }
     public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
-    // Both sides share one block entity, so there is nothing to send to the client.
     public virtual void MarkDirty(bool redrawOnClient = false, IPlayer skipPlayer = null) { }
 }
 
 public class BlockSelection { public BlockPos Position; }
 public class EntitySelection { }
-public class ActiveSlotChangeEventArgs(int fromSlot, int toSlot) { public int FromSlot => fromSlot; public int ToSlot => toSlot; }
+public class ActiveSlotChangeEventArgs { }
 
 public class EntityAgent : Entity { }
-public class EntityPlayer : EntityAgent
-{
-    public IPlayer Player { get; internal set; }
-    public Vec3d CameraPos = new();
-}
+public class EntityPlayer : EntityAgent { public IPlayer Player { get; internal set; } public Vec3d CameraPos = new(); }
 
-public interface IPlayer
-{
-    string PlayerUID { get; }
-    EntityPlayer Entity { get; }
-    IPlayerInventoryManager InventoryManager { get; }
-    IWorldPlayerData WorldData { get; }
-}
+public interface IPlayer { string PlayerUID { get; } EntityPlayer Entity { get; } IPlayerInventoryManager InventoryManager { get; } IWorldPlayerData WorldData { get; } }
 
-public class IWorldPlayerData
-{
-    public EnumGameMode CurrentGameMode { get; set; }
-    public float PickingRange { get; set; } = GlobalConstants.DefaultPickingRange;
-}
+public class IWorldPlayerData { public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival; public float PickingRange { get; set; } = GlobalConstants.DefaultPickingRange; }
 
 public class IPlayerInventoryManager
 {
@@ -225,25 +183,19 @@ public class IWorldAccessor
     internal readonly GameHost Host;
     internal readonly List<Block> Blocks = new();
     internal readonly List<Item> Items = new();
-    internal CollectibleObject Get(AssetLocation code) => (CollectibleObject)GetItem(code) ?? GetBlock(code);
     public IWorldAccessor(ICoreAPI api, GameHost host) { Api = api; Host = host; BlockAccessor = new IBlockAccessor(this); }
     public ICoreAPI Api { get; }
     public EnumAppSide Side => Api.Side;
     public IBlockAccessor BlockAccessor { get; }
     public ILandClaimAPI Claims => Host.Claims;
     public IClassRegistryAPI ClassRegistry => Api.ClassRegistry;
-    public Block GetBlock(AssetLocation blockCode) => Blocks.Find(b => b.Code.ToString() == blockCode.ToString());
-    public Item GetItem(AssetLocation itemCode) => Items.Find(i => i.Code.ToString() == itemCode.ToString());
-    public EntityProperties GetEntityType(AssetLocation entityCode) => Host.EntityTypes.Find(t => t.Code.ToString() == entityCode.ToString());
+    internal CollectibleObject Get(AssetLocation code) => (CollectibleObject)GetItem(code) ?? GetBlock(code);
+    public Block GetBlock(AssetLocation blockCode) => Blocks.Find(b => b.Code == blockCode);
+    public Item GetItem(AssetLocation itemCode) => Items.Find(i => i.Code == itemCode);
+    public EntityProperties GetEntityType(AssetLocation entityCode) => Host.EntityTypes.Find(t => t.Code == entityCode);
     public Entity GetEntityById(long entityId) => Host.Entities.GetValueOrDefault(entityId);
     public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null) { Host.Dropped.Add((itemstack, position)); return null; }
-    public void SpawnEntity(Entity entity)
-    {
-        entity.EntityId = ++Host.LastEntityId;
-        entity.World ??= this;
-        entity.Api = entity.World.Api;
-        Host.Entities[entity.EntityId] = entity;
-    }
+    public void SpawnEntity(Entity entity) { entity.World ??= this; entity.Api = entity.World.Api; Host.Entities[entity.EntityId = ++Host.LastEntityId] = entity; }
 }
 
 public class IBlockAccessor
@@ -266,9 +218,7 @@ public class IBlockAccessor
     public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null)
     {
         BlockEntity entity = world.ClassRegistry.Create<BlockEntity>(classname);
-        entity.Api = world.Api;
-        entity.Pos = position.Copy();
-        entity.Block = GetBlock(position);
+        (entity.Api, entity.Pos, entity.Block) = (world.Api, position.Copy(), GetBlock(position));
         world.Host.BlockEntities[entity.Pos] = entity;
     }
     public void RemoveBlockEntity(BlockPos position) => world.Host.BlockEntities.Remove(position);

@@ -1,8 +1,4 @@
 // A stand-in of the game's event API: tick listeners and callbacks, run from the host's tick.
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace Vintagestory.API.Common;
 
 public delegate bool ActionBoolReturn();
@@ -11,17 +7,10 @@ public class IEventAPI
 {
     private readonly Dictionary<long, (Action<float> Action, int Interval, long Due, bool Once)> timers = new();
     private long lastId, now;
-    public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
-    {
-        timers[++lastId] = (onGameTick, millisecondInterval, now + millisecondInterval + initialDelayOffsetMs, false);
-        return lastId;
-    }
+    private long Add(Action<float> action, int interval, int delay, bool once) { timers[++lastId] = (action, interval, now + delay, once); return lastId; }
+    public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0) => Add(onGameTick, millisecondInterval, millisecondInterval + initialDelayOffsetMs, false);
     public void UnregisterGameTickListener(long listenerId) => timers.Remove(listenerId);
-    public long RegisterCallback(Action<float> OnTimePassed, int millisecondDelay)
-    {
-        timers[++lastId] = (OnTimePassed, millisecondDelay, now + millisecondDelay, true);
-        return lastId;
-    }
+    public long RegisterCallback(Action<float> OnTimePassed, int millisecondDelay) => Add(OnTimePassed, millisecondDelay, millisecondDelay, true);
     internal void Advance(int milliseconds)
     {
         now += milliseconds;

@@ -1,6 +1,4 @@
 // A stand-in of the game's API (Vintagestory.API.MathTools): positions, vectors and facings.
-using System;
-
 namespace Vintagestory.API.MathTools;
 
 public class BlockPos
@@ -17,11 +15,7 @@ public class BlockPos
     public override string ToString() => $"{X}, {Y}, {Z}";
 }
 
-public class Vec3i
-{
-    public int X, Y, Z;
-    public Vec3i(int x, int y, int z) { X = x; Y = y; Z = z; }
-}
+public class Vec3i(int x, int y, int z) { public int X = x, Y = y, Z = z; }
 
 public class Vec3d
 {
@@ -31,12 +25,11 @@ public class Vec3d
     public Vec3d Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
     public Vec3d Add(Vec3d a) => Add(a.X, a.Y, a.Z);
     public Vec3d Set(Vec3d pos) { X = pos.X; Y = pos.Y; Z = pos.Z; return this; }
-    public float DistanceTo(Vec3d pos) => (float)Math.Sqrt((this - pos) * (this - pos));
+    public float DistanceTo(Vec3d pos) => (float)Math.Sqrt((X - pos.X) * (X - pos.X) + (Y - pos.Y) * (Y - pos.Y) + (Z - pos.Z) * (Z - pos.Z));
     public Vec3d AheadCopy(double offset, float Pitch, float Yaw) =>
         new(X - Math.Cos(Pitch) * Math.Sin(Yaw) * offset, Y + Math.Sin(Pitch) * offset, Z - Math.Cos(Pitch) * Math.Cos(Yaw) * offset);
     public static Vec3d operator -(Vec3d a, Vec3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vec3d operator *(Vec3d a, double f) => new(a.X * f, a.Y * f, a.Z * f);
-    public static double operator *(Vec3d a, Vec3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
     public override string ToString() => $"{X:0.##}, {Y:0.##}, {Z:0.##}";
 }
 
@@ -48,5 +41,5 @@ public class BlockFacing
     public string Code { get; }
     public Vec3i Normali { get; }
     private BlockFacing(string code, int x, int y, int z) { Code = code; Normali = new Vec3i(x, y, z); }
-    public static BlockFacing FromCode(string code) => Array.Find(ALLFACES, f => f.Code == code?.ToLowerInvariant());
+    public static BlockFacing FromCode(string code) => Array.Find(ALLFACES, f => f.Code == code);
 }

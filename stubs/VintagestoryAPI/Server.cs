@@ -1,18 +1,10 @@
-// A stand-in of the game's server API, and of the event API that both sides run from the host's tick.
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using Vintagestory.API.Common;
-using Vintagestory.Common;
-
+// A stand-in of the game's server API.
 namespace Vintagestory.API.Server;
 
 public delegate void PlayerDelegate(IServerPlayer byPlayer);
 public delegate void NetworkClientMessageHandler<T>(IServerPlayer fromPlayer, T packet);
 
 public interface IServerPlayer : IPlayer { void BroadcastPlayerData(bool sendInventory = false); }
-
-public class IServerWorldAccessor(ICoreAPI api, GameHost host) : IWorldAccessor(api, host) { }
 
 public class IServerEventAPI : IEventAPI
 {
@@ -24,11 +16,7 @@ public class IServerNetworkChannel
 {
     private readonly Dictionary<Type, Action<IServerPlayer, object>> handlers = new();
     public IServerNetworkChannel RegisterMessageType<T>() => this;
-    public IServerNetworkChannel SetMessageHandler<T>(NetworkClientMessageHandler<T> messageHandler)
-    {
-        handlers[typeof(T)] = (player, packet) => messageHandler(player, (T)packet);
-        return this;
-    }
+    public IServerNetworkChannel SetMessageHandler<T>(NetworkClientMessageHandler<T> messageHandler) { handlers[typeof(T)] = (player, packet) => messageHandler(player, (T)packet); return this; }
     internal void Receive(IServerPlayer fromPlayer, object packet) => handlers[packet.GetType()](fromPlayer, packet);
 }
 
@@ -40,8 +28,7 @@ public class IServerNetworkAPI
 
 public class ICoreServerAPI : ICoreAPI
 {
-    internal ICoreServerAPI(string folder, GameHost host) : base(EnumAppSide.Server, folder) { base.World = new IServerWorldAccessor(this, host); }
-    public new IServerWorldAccessor World => (IServerWorldAccessor)base.World;
+    internal ICoreServerAPI(string folder, GameHost host) : base(EnumAppSide.Server, folder) { World = new IWorldAccessor(this, host); }
     public IServerNetworkAPI Network { get; } = new();
     public IServerEventAPI Event { get; } = new();
 }

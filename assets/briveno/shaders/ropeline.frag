@@ -1,7 +1,4 @@
 #version 330 core
-out vec4 outColor;
+out vec4 color;
 
-void main()
-{
-    outColor = vec4(0.55, 0.42, 0.26, 1.0);
-}
+void main() { color = vec4(0.55, 0.42, 0.26, 1.0); }

@@ -1,9 +1,5 @@
 #version 330 core
-layout(location = 0) in vec3 vertexPositionIn;
-uniform mat4 projectionMatrix;
-uniform mat4 modelViewMatrix;
+layout(location = 0) in vec3 vertex;
+uniform mat4 projectionMatrix, modelViewMatrix;
 
-void main()
-{
-    gl_Position = projectionMatrix * modelViewMatrix * vec4(vertexPositionIn, 1.0);
-}
+void main() { gl_Position = projectionMatrix * modelViewMatrix * vec4(vertex, 1.0); }

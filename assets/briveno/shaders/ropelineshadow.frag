@@ -1,6 +1,4 @@
 #version 330 core
 
-// Depth only: the shadow pass writes no colour.
-void main()
-{
-}
+// Depth only.
+void main() { }
