@@ -76,7 +76,7 @@ public static class Scenario
 
     public static BlockSelection ClickAt(GameHost host, BlockPos pos)
     {
-        host.LookAt(pos.ToVec3d().Add(0.5, 0.5, 0.5));
+        host.LookAt(pos.ToVec3d().Add(0.5, 0.99, 0.99));
         BlockSelection picked = host.Pick();
         host.Interact();
         return picked;
