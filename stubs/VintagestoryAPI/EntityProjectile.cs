@@ -1,4 +1,4 @@
-// A stand-in of the game's EntityProjectile: no physics, it moves by its Motion each tick.
+// A stand-in of the game's EntityProjectile: no physics, it moves by its Motion.
 namespace Vintagestory.GameContent;
 
 public class EntityProjectile : Entity

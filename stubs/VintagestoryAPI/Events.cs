@@ -1,4 +1,4 @@
-// A stand-in of the game's event API: tick listeners and callbacks, run from the host's tick.
+// A stand-in of the game's event API, run from the host's tick.
 namespace Vintagestory.API.Common;
 
 public delegate bool ActionBoolReturn();

@@ -1,4 +1,4 @@
-// A stand-in of the game's API (Vintagestory.API.MathTools): positions, vectors and facings.
+// A stand-in of the game's API (Vintagestory.API.MathTools).
 namespace Vintagestory.API.MathTools;
 
 public class BlockPos

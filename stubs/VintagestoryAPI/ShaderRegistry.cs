@@ -1,4 +1,4 @@
-// A stand-in of the game's non-public shader registry, which the mod reaches by reflection.
+// A stand-in of the game's non-public shader registry, reached by reflection.
 namespace Vintagestory.Client.NoObf;
 
 public class ShaderRegistry
