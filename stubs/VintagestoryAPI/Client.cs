@@ -52,10 +52,11 @@ public class IShaderAPI(IRenderAPI render)
     public int RegisterMemoryShaderProgram(string name, IShaderProgram program) { Programs[name] = program; return Programs.Count; }
 }
 
-public class MeshData(int capacityVertices, int capacityIndices, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true)
+public class MeshData
 {
-    public List<float> xyz = new(capacityVertices * 3);
-    public List<int> Indices = new(capacityIndices);
+    public MeshData(int capacityVertices, int capacityIndices, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true) { }
+    public List<float> xyz = new();
+    public List<int> Indices = new();
     public EnumDrawMode mode;
     public void AddVertexSkipTex(float x, float y, float z, int color = -1) => xyz.AddRange([x, y, z]);
     public void AddIndex(int index) => Indices.Add(index);
