@@ -73,7 +73,7 @@ public class GameHost
         }
     }
 
-    public ItemStack Stack(string code, int size = 1) => Sapi.World.Get(new(code)) is Item item ? new(item, size) : new((Block)Sapi.World.Get(new(code)), size);
+    public ItemStack Stack(string code, int size = 1) => Sapi.World.Get(new(code)) switch { Item item => new(item, size), var block => new((Block)block, size) };
 
     public void Fill(BlockPos from, BlockPos to, int blockId) { for (int x = from.X; x <= to.X; x++) for (int y = from.Y; y <= to.Y; y++) for (int z = from.Z; z <= to.Z; z++) BlockIds[new(x, y, z)] = blockId; }
 
