@@ -47,9 +47,9 @@ public class BrivenoModSystem : ModSystem
             .RegisterChannel(ThrowChannelName)
             .RegisterMessageType<GrappleThrowPacket>();
 
-        // Shaders are built on each ReloadShader event, so RopeLine and RopeLineShadow are null
-        // until the first one.
+        // Shaders are built now, and again on each ReloadShader event.
         capi.Event.ReloadShader += LoadShaders;
+        LoadShaders();
         _clientTickId = capi.Event.RegisterGameTickListener(OnClientTick, 250);
     }
 

@@ -30,7 +30,8 @@ public class JobTests
     {
         GameHost host = Scenario.Build();
         Assert.IsType<BlockGrappleAnchor>(host.Capi.World.GetBlock(new AssetLocation("briveno:grappleanchor")));
-        Assert.True(BrivenoModSystem.RopeLine.Compile() && BrivenoModSystem.RopeLineShadow.Compile());
+        Assert.True(host.Capi.Shader.Programs.Remove("ropeline") && host.Capi.Event.ReloadShader());
+        Assert.Equal(new[] { BrivenoModSystem.RopeLineShadow, BrivenoModSystem.RopeLine }, host.Capi.Shader.Programs.Values.Where(p => p.Compile()));
     }
 
     [Fact]

@@ -39,7 +39,6 @@ public class GameHost
         Load(Sapi, assets);
         Load(Capi, assets);
         systems.ForEach(s => { s.Server.StartServerSide(Sapi); s.Client.StartClientSide(Capi); });
-        Capi.Event.ReloadShader?.Invoke();
     }
 
     private void Load(ICoreAPI api, string assets)
