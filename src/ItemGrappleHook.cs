@@ -25,8 +25,7 @@ public class ItemGrappleHook : Item
     /// <summary>The block would hold the anchor up (see BlockGrappleAnchor) and the cell above it is free.</summary>
     public static bool CanHoldAnchor(IBlockAccessor blockAccessor, BlockPos pos)
     {
-        Block block = blockAccessor.GetBlock(pos);
-        return block.BlockId != 0 && block.Replaceable < 6000 && IsFree(blockAccessor, pos.UpCopy(1));
+        return !IsFree(blockAccessor, pos) && IsFree(blockAccessor, pos.UpCopy(1));
     }
 
     /// <summary>A free cell holds air or a block with a Replaceable value of 6000 or more.</summary>
