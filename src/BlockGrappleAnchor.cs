@@ -27,13 +27,12 @@ public class BlockGrappleAnchor : Block
     public override void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos)
     {
         base.OnNeighbourBlockChange(world, pos, neibpos);
-        if (!(world.Side == EnumAppSide.Server)) return;
+        if (world.Side != EnumAppSide.Server) return;
 
-        BlockPos posBelow = pos.DownCopy(1);
-        Block blockBelow = world.BlockAccessor.GetBlock(posBelow);
+        Block blockBelow = world.BlockAccessor.GetBlock(pos.DownCopy(1));
         // The anchor breaks when the block below is air or has a Replaceable value of 6000 or
         // more.
-        if (blockBelow.BlockId == 0 || !(blockBelow.Replaceable < 6000))
+        if (blockBelow.BlockId == 0 || blockBelow.Replaceable >= 6000)
         {
             // BreakBlock runs OnBlockBroken, so the hook and a partial rope return drop here.
             world.BlockAccessor.BreakBlock(pos, null);
@@ -47,7 +46,7 @@ public class BlockGrappleAnchor : Block
     )
     {
         // Returning true on the client keeps the interaction going while the server does the work.
-        if (!(world.Side == EnumAppSide.Server)) return true;
+        if (world.Side != EnumAppSide.Server) return true;
 
         BlockPos position = blockSel.Position;
         if (world.BlockAccessor.GetBlockEntity(position) is not BEGrappleAnchor anchor)
