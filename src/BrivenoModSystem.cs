@@ -221,12 +221,12 @@ public class BrivenoModSystem : ModSystem
     private void OnPlayerNowPlaying(IServerPlayer player)
     {
         // The handler is stored per player so the same delegate can be detached on disconnect.
-        void hook(int _) => ApplyGrapplePickingRange(player);
-        _inventorySlotHandlers[player.PlayerUID] = hook;
+        void handler(int _) => ApplyGrapplePickingRange(player);
+        _inventorySlotHandlers[player.PlayerUID] = handler;
 
         foreach (IInventory inventory in player.InventoryManager.Inventories.Values)
         {
-            inventory.SlotModified += hook;
+            inventory.SlotModified += handler;
         }
 
         ApplyGrapplePickingRange(player);
