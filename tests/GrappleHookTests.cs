@@ -6,7 +6,7 @@ using Vintagestory.API.MathTools;
 using Vintagestory.Common;
 using Xunit;
 
-public class JobTests
+public class GrappleHookTests
 {
     private const string Rope = "x briveno:braidedclimbingrope-south";
     private static readonly BlockPos Ledge = Scenario.Ledge(6), AnchorPos = Ledge.UpCopy(1), Front = AnchorPos.AddCopy(BlockFacing.SOUTH);
