@@ -29,10 +29,9 @@ public class BlockGrappleAnchor : Block
         base.OnNeighbourBlockChange(world, pos, neibpos);
         if (world.Side != EnumAppSide.Server) return;
 
-        Block blockBelow = world.BlockAccessor.GetBlock(pos.DownCopy(1));
         // The anchor breaks when the block below is air or has a Replaceable value of 6000 or
         // more.
-        if (blockBelow.BlockId == 0 || blockBelow.Replaceable >= 6000)
+        if (ItemGrappleHook.IsFree(world.BlockAccessor, pos.DownCopy(1)))
         {
             // BreakBlock runs OnBlockBroken, so the hook and a partial rope return drop here.
             world.BlockAccessor.BreakBlock(pos, null);
